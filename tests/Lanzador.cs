@@ -139,7 +139,11 @@ namespace AvisaX.Pruebas
             arr.RedirectStandardOutput = true;
             arr.EnvironmentVariables["AVISAX_PUERTO"] = puerto.ToString();
             Process motor = Process.Start(arr);
-            Assert.True(Esperar(() => (int)Llamar("BuscarMotor") == puerto, 30));
+            if (!Esperar(() => (int)Llamar("BuscarMotor") == puerto, 30))
+            {
+                Terminar(motor);
+                Assert.Fail("El motor no contesta en el puerto " + puerto);
+            }
             return motor;
         }
 

@@ -148,10 +148,10 @@ namespace AvisaX.Pruebas
             Lanzador.Poner("raiz", Lanzador.Carpeta);
             Lanzador.Poner("saliendo", false);
             string prefs = Lanzador.PerfilCaido(Lanzador.Datos);
-            Lanzador.Llamar("Arrancar", new object[] { null });
-            Process motor = (Process)Lanzador.Campo("motor");
             try
             {
+                Lanzador.Llamar("Arrancar", new object[] { null });
+                Process motor = (Process)Lanzador.Campo("motor");
                 Lanzador.Llamar("CrearIcono");
                 Lanzador.Llamar("Apagar");
                 Assert.True(motor.HasExited);
@@ -162,7 +162,7 @@ namespace AvisaX.Pruebas
             }
             finally
             {
-                Lanzador.Terminar(motor);
+                Lanzador.Terminar((Process)Lanzador.Campo("motor"));
             }
         }
 
@@ -287,13 +287,20 @@ namespace AvisaX.Pruebas
         }
 
         /// <summary>
-        /// Runs Arrancar where it must fail and closes the log it opened, as Apagar would.
+        /// Runs Arrancar where it must fail, then closes the log it opened and ends any engine it
+        /// started.
         /// </summary>
         static string Arrancar()
         {
-            Exception e = Assert.ThrowsAny<Exception>(() => Lanzador.Llamar("Arrancar", new object[] { null }));
-            ((StreamWriter)Lanzador.Campo("registro")).Dispose();
-            return e.Message;
+            try
+            {
+                return Assert.ThrowsAny<Exception>(() => Lanzador.Llamar("Arrancar", new object[] { null })).Message;
+            }
+            finally
+            {
+                ((StreamWriter)Lanzador.Campo("registro")).Dispose();
+                Lanzador.Terminar((Process)Lanzador.Campo("motor"));
+            }
         }
 
         static string ArrancarSinPython()
