@@ -57,8 +57,8 @@ namespace AvisaX
         // usuario se abre con la ventana de AvisaX.
         static readonly string perfil = Path.Combine(local, "ventana");
         /// <summary>
-        /// The engine process started by Arrancar; it stays null if startup fails before Start, so
-        /// Apagar checks for null.
+        /// The engine process started by Arrancar; it stays null if startup fails before or in
+        /// Start, so Apagar checks for null.
         /// </summary>
         static Process motor;
         /// <summary>
@@ -371,17 +371,18 @@ namespace AvisaX
             arr.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
             arr.EnvironmentVariables["PYTHONDONTWRITEBYTECODE"] = "1";
 
-            motor = new Process();
-            motor.StartInfo = arr;
-            motor.OutputDataReceived += delegate(object s, DataReceivedEventArgs a)
+            Process proceso = new Process();
+            proceso.StartInfo = arr;
+            proceso.OutputDataReceived += delegate(object s, DataReceivedEventArgs a)
             {
                 if (a.Data != null) Escribir(a.Data);
             };
-            motor.ErrorDataReceived += delegate(object s, DataReceivedEventArgs a)
+            proceso.ErrorDataReceived += delegate(object s, DataReceivedEventArgs a)
             {
                 if (a.Data != null) Escribir(a.Data);
             };
-            motor.Start();
+            proceso.Start();
+            motor = proceso;                    // solo un proceso ya arrancado es el motor
             // This is done right after Start, so the engine is inside the job before the launcher
             // can end.
             Trabajo.Asignar(motor);             // si AvisaX se cierra de golpe, Windows cierra el motor

@@ -35,6 +35,7 @@ namespace AvisaX.Pruebas
             DirectoryInfo pruebas = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
             Carpeta = Path.Combine(pruebas.Parent.Parent.Parent.Parent.FullName, "src", "bin", pruebas.Parent.Name, "net48");
             Datos = CarpetaNueva();
+            Directory.CreateDirectory(Path.Combine(Datos, "AvisaX"));   // as Main does before Arrancar
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Datos);
             programa = Assembly.LoadFrom(Path.Combine(Carpeta, "AvisaX.exe")).GetType("AvisaX.Programa");
         }

@@ -221,13 +221,15 @@ namespace AvisaX.Pruebas
 
         // 10: Python gets the script's path as the code writes it, app\server.py, so the file has
         // that name here; the script prints a line and exits, as an engine that fails would. With
-        // no Python on the PATH, only the bundled python\python.exe can run it.
+        // no Python on the PATH, only the bundled python\python.exe can run it. A bundled Python
+        // that cannot be started fails the start, and Main's Apagar still closes the log.
         [Fact]
         public void MotorEnPython()
         {
             string carpeta = Lanzador.CarpetaNueva();
+            string python = Path.Combine(carpeta, "python", "python.exe");
             Directory.CreateDirectory(Path.Combine(carpeta, "python"));
-            Lanzador.Ejecutar("ln", "-s /usr/bin/python3 " + Path.Combine(carpeta, "python", "python.exe"));
+            Lanzador.Ejecutar("ln", "-s /usr/bin/python3 " + python);
             Directory.CreateDirectory(Path.Combine(carpeta, "app"));
             File.WriteAllText(Path.Combine(carpeta, "app", "server.py"), "print('motor en Python')\n");
             Lanzador.Ejecutar("cp", "'" + Path.Combine(carpeta, "app", "server.py") + "' '" + carpeta + "/app\\server.py'");
@@ -235,6 +237,20 @@ namespace AvisaX.Pruebas
             Assert.Equal("AvisaX no ha podido arrancar.\n\nRevisa " +
                 Path.Combine(Lanzador.Datos, "AvisaX", "lanzador.log"), ArrancarSinPython());
             Assert.True(Lanzador.Esperar(() => Lanzador.Registro(Lanzador.Datos).Contains("motor en Python"), 10));
+
+            File.Delete(python);
+            File.WriteAllText(python, "");
+            Lanzador.Poner("motor", null);
+            Assert.ThrowsAny<Exception>(() => Lanzador.Llamar("Arrancar", new object[] { null }));
+            try
+            {
+                Lanzador.Llamar("Apagar");
+            }
+            finally
+            {
+                ((StreamWriter)Lanzador.Campo("registro")).Dispose();
+            }
+            Assert.EndsWith(" cierre\n", Lanzador.Registro(Lanzador.Datos));
         }
 
         // 11
