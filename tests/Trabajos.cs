@@ -269,7 +269,6 @@ namespace AvisaX.Pruebas
         public void RegistroGrandeSeBorra()
         {
             string log = Path.Combine(Lanzador.Datos, "AvisaX", "lanzador.log");
-            Directory.CreateDirectory(Path.GetDirectoryName(log));
             Lanzador.Poner("raiz", Lanzador.CarpetaNueva());
             File.WriteAllText(log, new string('x', 1048576));
             Arrancar();
