@@ -207,14 +207,14 @@ namespace AvisaX
                         Inicio aviso = pantalla;
                         new Thread(delegate()
                         {
-                            // hasta holds the start time of the loop. Visibility is polled every
+                            // desde holds the start time of the loop. Visibility is polled every
                             // 300 ms for at most 45 s, and the status text changes once, after 4 s
                             // without a visible window.
-                            DateTime hasta = DateTime.Now;
+                            DateTime desde = DateTime.Now;
                             bool cambiado = false;
-                            while ((DateTime.Now - hasta).TotalSeconds < 45 && !VentanaVisible())
+                            while ((DateTime.Now - desde).TotalSeconds < 45 && !VentanaVisible())
                             {
-                                if (!cambiado && (DateTime.Now - hasta).TotalSeconds > 4)
+                                if (!cambiado && (DateTime.Now - desde).TotalSeconds > 4)
                                 {
                                     cambiado = true;
                                     try
