@@ -678,9 +678,9 @@ namespace AvisaX
                 using (ManagementObjectSearcher consulta = new ManagementObjectSearcher(
                     "SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name='msedge.exe' OR Name='chrome.exe'"))
                 {
-                    foreach (ManagementObject hilo in consulta.Get())
+                    foreach (ManagementObject proceso in consulta.Get())
                     {
-                        string orden = hilo["CommandLine"] as string;
+                        string orden = proceso["CommandLine"] as string;
                         // El perfil propio es la señal: la ventana la abrió AvisaX y
                         // nada del navegador del usuario entra por aquí.
                         if (orden != null && orden.IndexOf(perfil, StringComparison.OrdinalIgnoreCase) >= 0)
@@ -689,7 +689,7 @@ namespace AvisaX
                             {
                                 // A process that has exited between the query and this call
                                 // throws, and it is skipped.
-                                lista.Add(Process.GetProcessById(Convert.ToInt32(hilo["ProcessId"])));
+                                lista.Add(Process.GetProcessById(Convert.ToInt32(proceso["ProcessId"])));
                             }
                             catch
                             {
