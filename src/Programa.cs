@@ -332,8 +332,8 @@ namespace AvisaX
             }
             else
             {
-                string garantia = Path.Combine(raiz, @"app\server.py");
-                if (!File.Exists(garantia))
+                string script = Path.Combine(raiz, @"app\server.py");
+                if (!File.Exists(script))
                 {
                     throw new Exception("No encuentro el motor de AvisaX (servidor\\avisax-motor.exe). Vuelve a instalar el programa.");
                 }
@@ -343,7 +343,7 @@ namespace AvisaX
                 }
                 // Example: with the py launcher, previos is "-3 ", so the arguments become -3
                 // "<raiz>app\server.py"; the trailing space in previos keeps the two apart.
-                argumentos = previos + "\"" + garantia + "\"";
+                argumentos = previos + "\"" + script + "\"";
             }
 
             if (inicio != null)
