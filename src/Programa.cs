@@ -586,14 +586,14 @@ namespace AvisaX
             // which browser is preferred. It returns null when none is installed.
             string x86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
             string x64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            string local2 = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string datosLocales = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string[] candidatos = new string[]
             {
                 Path.Combine(x86, @"Microsoft\Edge\Application\msedge.exe"),
                 Path.Combine(x64, @"Microsoft\Edge\Application\msedge.exe"),
                 Path.Combine(x64, @"Google\Chrome\Application\chrome.exe"),
                 Path.Combine(x86, @"Google\Chrome\Application\chrome.exe"),
-                Path.Combine(local2, @"Google\Chrome\Application\chrome.exe"),
+                Path.Combine(datosLocales, @"Google\Chrome\Application\chrome.exe"),
             };
             foreach (string c in candidatos)
             {
